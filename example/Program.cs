@@ -23,9 +23,10 @@ while ((line = Console.ReadLine()) != null)
             break;
         case "spawn":
             int count = words.Length > 3 ? int.Parse(words[3]) : 1;
+            ulong sender = ulong.Parse(words[1]);
             int before = NetworkAssetSpawner.SpawnCount;
             for (int i = 0; i < count; i++)
-                NetworkAssetSpawner.OnMessageReceived(ulong.Parse(words[1]), words[2]);
+                NetworkAssetSpawner.OnMessageReceived(sender, words[2]);
             Console.WriteLine((NetworkAssetSpawner.SpawnCount - before) + " of " + count + " " + words[2] + " spawned for " + words[1] + ".");
             break;
         case "menu":

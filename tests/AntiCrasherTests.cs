@@ -46,7 +46,7 @@ public class AntiCrasherTests
         Assert.True(AntiCrasherMod.IsBanned(102));
         Assert.Equal(new[] { "Total Bans: 2", "ID: 101", "ID: 102" }, Rows(page, "View Banned IDs"));
 
-        page = Start(null);
+        Start(null);
         Assert.Equal("", File.ReadAllText(BanFile));
         Assert.False(AntiCrasherMod.IsBanned(103));
     }
