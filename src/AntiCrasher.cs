@@ -23,7 +23,7 @@ namespace BonelabAntiCheat
         /// <summary>
         /// The window is in seconds, matching Time.time.
         /// </summary>
-        private const float ACCELERATION_WINDOW = 2.0f;
+        private const float FLOOD_WINDOW = 2.0f;
 
         // BoneMenu UI Fields
         private static Page rootPage;
@@ -128,7 +128,7 @@ namespace BonelabAntiCheat
             // Stale stamps are pruned before the new one is added, so the list only ever holds
             // spawns from the last 2.0 seconds. The 301st spawn of one signature within that span
             // trips the limit.
-            assetHistory.RemoveAll(t => (currentTime - t) > ACCELERATION_WINDOW);
+            assetHistory.RemoveAll(t => (currentTime - t) > FLOOD_WINDOW);
             assetHistory.Add(currentTime);
 
             // This check runs before the global tier. A spawn that trips it returns early, so it
@@ -144,7 +144,7 @@ namespace BonelabAntiCheat
                 globalFloodTracker[playerNetworkId] = new List<float>();
 
             var globalHistory = globalFloodTracker[playerNetworkId];
-            globalHistory.RemoveAll(t => (currentTime - t) > ACCELERATION_WINDOW);
+            globalHistory.RemoveAll(t => (currentTime - t) > FLOOD_WINDOW);
             globalHistory.Add(currentTime);
 
             // This catches floods spread across many signatures. For example, 200 of one asset
@@ -255,9 +255,9 @@ namespace BonelabAntiCheat
             {
                 foreach (object arg in __args)
                 {
-                    if (arg is ulong enlistingPlayerId)
+                    if (arg is ulong joiningPlayerId)
                     {
-                        if (AntiCrasherMod.IsBanned(enlistingPlayerId))
+                        if (AntiCrasherMod.IsBanned(joiningPlayerId))
                         {
                             return false; // Skip join handling
                         }
