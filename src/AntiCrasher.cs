@@ -46,8 +46,7 @@ namespace BonelabAntiCheat
             }
 
             bannedPlayerIds.Clear();
-            string[] lines = File.ReadAllLines(banFilePath);
-            foreach (string line in lines)
+            foreach (string line in File.ReadAllLines(banFilePath))
             {
                 // Lines that do not parse as a ulong are skipped. Duplicate ids collapse in the
                 // set.
@@ -192,8 +191,7 @@ namespace BonelabAntiCheat
                     Type t = AccessTools.TypeByName(candidate[0]);
                     if (t == null) continue;
 
-                    var methods = t.GetMethods(BindingFlags.Static | BindingFlags.Public);
-                    foreach (var m in methods)
+                    foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public))
                     {
                         if (m.Name != candidate[1]) continue;
                         var ps = m.GetParameters();
